@@ -105,7 +105,9 @@ public sealed class SecureChannel : IDisposable
     }
 
     // --- Math helpers ---
-    private static BigInteger ToInt(ReadOnlySpan<byte> bytes) => new(bytes, isUnsigned: true, isBigEndian: true);
+    // net48's BigInteger takes little-endian two's complement only: the bytes are reversed and a
+    // zero sign byte is appended so the value stays unsigned.
+    private static BigInteger ToInt(ReadOnlySpan<byte> bytes) => new([.. Enumerable.Reverse(bytes.ToArray()), (byte)0]);
 
     /// <summary>Fixed-width big-endian encoding (like a C struct, no length prefix).</summary>
     private static byte[] Pad(BigInteger v)

@@ -117,13 +117,13 @@ internal sealed class ViewerSession : IDisposable
         {
             // P2P: yerel aday adresler
             var candidates = relay != null && options.P2P ? Puncher.LocalCandidates(relay) : new List<string>();
-            await secure.SendAsync(Packet.Build(MsgType.Hello,
+            await secure.SendAsync(Packet.Build(MsgType.ViewerHello,
                 w => { w.Write(Environment.MachineName); w.Write(Environment.UserName); Packet.WriteList(w, candidates); }), ct);
 
             status?.Invoke("Karşı tarafın onayı bekleniyor...");
             var (type, r) = Packet.Parse(await secure.ReceiveAsync(ct));
-            if (type == MsgType.Deny) throw new ConnectionDeniedException(r.ReadString());
-            if (type != MsgType.Accept) throw new InvalidDataException("Uzak bilgisayardan beklenmeyen yanıt.");
+            if (type == MsgType.Denied) throw new ConnectionDeniedException(r.ReadString());
+            if (type != MsgType.Hello) throw new InvalidDataException("Uzak bilgisayardan beklenmeyen yanıt.");
 
             string uMachine = r.ReadString(), uUser = r.ReadString();
             int n = r.ReadInt32();
@@ -153,9 +153,9 @@ internal sealed class ViewerSession : IDisposable
 
                 // Both sides report their own punching result. The stream is switched only when
                 // both succeeded, so neither side moves alone to a link the other has dropped.
-                await secure.SendAsync(Packet.Build(MsgType.DirectCheck, w => w.Write(directStream != null)), ct);
+                await secure.SendAsync(Packet.Build(MsgType.P2PSwitch, w => w.Write(directStream != null)), ct);
                 var (dt, dr) = Packet.Parse(await secure.ReceiveAsync(ct));
-                if (dt != MsgType.DirectCheck) throw new InvalidDataException("Uzak bilgisayardan beklenmeyen yanıt.");
+                if (dt != MsgType.P2PSwitch) throw new InvalidDataException("Uzak bilgisayardan beklenmeyen yanıt.");
                 if (dr.ReadBoolean() && directStream != null)
                 {
                     // The encrypted session carries on over the peer-to-peer stream. From here on,
@@ -315,7 +315,7 @@ internal sealed class ViewerSession : IDisposable
                 ChatReceived?.Invoke(r.ReadString());
                 break;
 
-            case MsgType.DirList:
+            case MsgType.DirListing:
             {
                 string path = r.ReadString();
                 int n = r.ReadInt32();
@@ -326,7 +326,7 @@ internal sealed class ViewerSession : IDisposable
                 break;
             }
 
-            case MsgType.DownTree:
+            case MsgType.TreeListing:
             {
                 int req = r.ReadInt32();
                 // A reply for a request that has already timed out or been removed is ignored. The
@@ -358,7 +358,7 @@ internal sealed class ViewerSession : IDisposable
                 BeginDownload(r.ReadInt32(), r.ReadString(), r.ReadInt64(), r.ReadInt64());
                 break;
 
-            case MsgType.FileData:
+            case MsgType.FileChunk:
             {
                 int id = r.ReadInt32();
                 var chunk = Packet.ReadRest(r);
@@ -394,7 +394,7 @@ internal sealed class ViewerSession : IDisposable
                 break;
             }
 
-            case MsgType.FileNak:
+            case MsgType.FileError:
             {
                 int id = r.ReadInt32();
                 string msg = r.ReadString();
@@ -415,11 +415,11 @@ internal sealed class ViewerSession : IDisposable
 
     // ---------------------------------------------------------------- input
 
-    public void SendMouseMove(ushort x, ushort y) => Post(Packet.Build(MsgType.InputMouseMove, w => { w.Write(x); w.Write(y); }));
-    public void SendMouseButton(byte button, bool down) => Post(Packet.Build(MsgType.InputMouseButton, w => { w.Write(button); w.Write(down); }));
-    public void SendWheel(short delta) => Post(Packet.Build(MsgType.InputWheel, w => w.Write(delta)));
-    public void SendKey(ushort vk, bool down) => Post(Packet.Build(MsgType.InputKey, w => { w.Write(vk); w.Write(down); }));
-    public void SendSas() => Post(Packet.Build(MsgType.InputSas));
+    public void SendMouseMove(ushort x, ushort y) => Post(Packet.Build(MsgType.MouseMove, w => { w.Write(x); w.Write(y); }));
+    public void SendMouseButton(byte button, bool down) => Post(Packet.Build(MsgType.MouseButton, w => { w.Write(button); w.Write(down); }));
+    public void SendWheel(short delta) => Post(Packet.Build(MsgType.MouseWheel, w => w.Write(delta)));
+    public void SendKey(ushort vk, bool down) => Post(Packet.Build(MsgType.Key, w => { w.Write(vk); w.Write(down); }));
+    public void SendSas() => Post(Packet.Build(MsgType.SendSas));
     public void SetQuality(byte level) => Post(Packet.Build(MsgType.SetQuality, w => w.Write(level)));
 
     public void SelectScreen(int index)
@@ -440,7 +440,7 @@ internal sealed class ViewerSession : IDisposable
 
     // ------------------------------------------------- uzak dosya gezgini
 
-    public void ListDirectory(string path) => Post(Packet.Build(MsgType.DirRequest, w => w.Write(path)));
+    public void ListDirectory(string path) => Post(Packet.Build(MsgType.ListDir, w => w.Write(path)));
 
     // ------------------------------------------------ yerel dosyaları yükleme
 
@@ -510,7 +510,7 @@ internal sealed class ViewerSession : IDisposable
             string remoteRoot = Path.Combine(remoteDir, root.Name);
             // Folders are created with separate MkDir packets because an empty folder produces no
             // upload.
-            Post(Packet.Build(MsgType.MkDir, w => w.Write(remoteRoot)));   // boş klasörler de gitsin
+            Post(Packet.Build(MsgType.MakeDir, w => w.Write(remoteRoot)));   // boş klasörler de gitsin
             try
             {
                 foreach (var fsi in root.EnumerateFileSystemInfos("*", opts))
@@ -524,7 +524,7 @@ internal sealed class ViewerSession : IDisposable
                     }
                     else
                     {
-                        Post(Packet.Build(MsgType.MkDir, w => w.Write(remote)));
+                        Post(Packet.Build(MsgType.MakeDir, w => w.Write(remote)));
                     }
                 }
             }
@@ -578,7 +578,7 @@ internal sealed class ViewerSession : IDisposable
                     if (state.Error is { } err) throw new IOException(err);
                     // The lambda captures a local copy of the count for this iteration.
                     int count = read;
-                    await _ch.SendAsync(Packet.Build(MsgType.FileData, w => { w.Write(id); w.Write(buf, 0, count); }), _cts.Token).ConfigureAwait(false);
+                    await _ch.SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, count); }), _cts.Token).ConfigureAwait(false);
                     done += read;
                     TransferProgress?.Invoke(name, done, total);
                 }
@@ -614,7 +614,7 @@ internal sealed class ViewerSession : IDisposable
         int id = Interlocked.Increment(ref _nextId);
         var state = new DownloadState { LocalPath = localPath, Name = Path.GetFileName(remotePath) };
         _downloads[id] = state;
-        Post(Packet.Build(MsgType.FileRequest, w => { w.Write(id); w.Write(remotePath); }));
+        Post(Packet.Build(MsgType.Download, w => { w.Write(id); w.Write(remotePath); }));
         string? err;
         try { err = await state.Completion.Task.WaitAsync(_cts.Token).ConfigureAwait(false); }
         catch (OperationCanceledException) { return; }
@@ -633,7 +633,7 @@ internal sealed class ViewerSession : IDisposable
         var tcs = new TaskCompletionSource<TreeResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The request is registered before it is sent, so a fast DownTree reply finds its entry.
         _trees[req] = tcs;
-        Post(Packet.Build(MsgType.TreeRequest, w => { w.Write(req); w.Write(remotePath); }));
+        Post(Packet.Build(MsgType.ListTree, w => { w.Write(req); w.Write(remotePath); }));
         TreeResult res;
         try { res = await tcs.Task.WaitAsync(TimeSpan.FromMinutes(2), _cts.Token).ConfigureAwait(false); }
         catch (TimeoutException)
@@ -751,7 +751,7 @@ internal sealed class ViewerSession : IDisposable
         if (!_downloads.TryRemove(id, out var d)) return;
         d.Stream?.Dispose();
         // The host is told to stop sending only when the failure happened on this side.
-        if (notifyHost) Post(Packet.Build(MsgType.FileNak, w => { w.Write(id); w.Write(message); }));
+        if (notifyHost) Post(Packet.Build(MsgType.FileError, w => { w.Write(id); w.Write(message); }));
         d.Completion.TrySetResult(message);
     }
 
