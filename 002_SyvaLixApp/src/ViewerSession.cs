@@ -551,7 +551,7 @@ internal sealed class ViewerSession : IDisposable
             long mtime;
             // FileShare.ReadWrite lets a file that another process has open for writing still be
             // read.
-            await using (var fs = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true))
+            using (var fs = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024, true))
             {
                 total = fs.Length;
                 mtime = File.GetLastWriteTimeUtc(localPath).Ticks;

@@ -1,0 +1,3 @@
+namespace SyvaLix.App;
+
+internal sealed class LogForm : PrForm { }

@@ -1,0 +1,7 @@
+namespace SyvaLix.App;
+
+internal static class ServiceControl
+{
+    public static void Install() => throw new NotImplementedException("Install, service and agent");
+    public static void Uninstall() => throw new NotImplementedException("Install, service and agent");
+}

@@ -1,0 +1,6 @@
+namespace SyvaLix.App;
+
+internal sealed class ShellForm : PrForm
+{
+    public ShellForm(ViewerSession session) => throw new NotImplementedException("Remote shell and file transfer");
+}
