@@ -10,6 +10,7 @@ public static class RelayClient
 {
     public static Task<Stream> ConnectDirectAsync(string target, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
     public static Task<RelayLink> ConnectToHostAsync(string relay, string key, string id, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
+    public static Task RunHostAsync(string relay, string key, string id, Action<RelayLink> onViewer, Action<string?> relayState, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
     public static Task<Dictionary<string, bool>> QueryOnlineAsync(string relay, string key, IEnumerable<string> ids, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
 }
 
