@@ -8,7 +8,13 @@ public sealed class RelayLink
 
 public static class RelayClient
 {
-    public static Task<Stream> ConnectDirectAsync(string target, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
+    public static async Task<Stream> ConnectDirectAsync(string target, CancellationToken ct)
+    {
+        int i = target.LastIndexOf(':');
+        var c = new System.Net.Sockets.TcpClient();
+        await c.ConnectAsync(target.Substring(0, i), int.Parse(target.Substring(i + 1)));
+        return c.GetStream();
+    }
     public static Task<RelayLink> ConnectToHostAsync(string relay, string key, string id, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
     public static Task RunHostAsync(string relay, string key, string id, Action<RelayLink> onViewer, Action<string?> relayState, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
     public static Task<Dictionary<string, bool>> QueryOnlineAsync(string relay, string key, IEnumerable<string> ids, CancellationToken ct) => throw new NotImplementedException("Relay and direct switch");
