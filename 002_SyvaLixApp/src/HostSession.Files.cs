@@ -142,10 +142,13 @@ internal sealed partial class HostSession
             if (!File.Exists(path)) throw new FileNotFoundException("Dosya bulunamadı: " + path);
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, ChunkSize, true);
             long size = fs.Length;
+            // Mikrosaniyeye kırpılır: Mono yazma zamanını µs hassasiyetle kurar, izleyicinin
+            // "aynı dosya" karşılaştırması (boyut + zaman) ancak böyle tutar
+            long mtime = File.GetLastWriteTimeUtc(path).Ticks / 10 * 10;
             _sends[id] = tcs;
             Post(Packet.Build(MsgType.FileBegin, w =>
             {
-                w.Write(id); w.Write(Path.GetFileName(path)); w.Write(size); w.Write(File.GetLastWriteTimeUtc(path).Ticks);
+                w.Write(id); w.Write(Path.GetFileName(path)); w.Write(size); w.Write(mtime);
             }));
             long offset = await tcs.Task.WaitAsync(TimeSpan.FromSeconds(60), Token).ConfigureAwait(false);
             fs.Seek(Math.Clamp(offset, 0, size), SeekOrigin.Begin);
@@ -156,10 +159,10 @@ internal sealed partial class HostSession
                 // İzleyici FileError gönderdiyse kayıt silinmiştir
                 if (!_sends.ContainsKey(id)) return;
                 int count = n;
-                await SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, count); })).ConfigureAwait(false);
+                await SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, count); })).WaitAsync(Token).ConfigureAwait(false);
             }
             if (_sends.TryRemove(id, out _))
-                await SendAsync(Packet.Build(MsgType.FileEnd, w => w.Write(id))).ConfigureAwait(false);
+                Post(Packet.Build(MsgType.FileEnd, w => w.Write(id)));
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
