@@ -29,7 +29,6 @@ internal sealed class FileTransferForm : PrForm
         ForeColor = Theme.Yazi;
         Font = Theme.Normal;
         Icon = Theme.AppIcon;
-        AllowDrop = true;
 
         _list.Columns.Add("Ad", 400);
         _list.Columns.Add("Boyut", 110, HorizontalAlignment.Right);
@@ -68,6 +67,7 @@ internal sealed class FileTransferForm : PrForm
         download.Click += (_, _) => DownloadSelected();
         upload.Click += (_, _) =>
         {
+            if (!CanUpload()) return;
             using var dlg = new OpenFileDialog { Multiselect = true, Title = "Yüklenecek dosyalar" };
             if (dlg.ShowDialog(this) == DialogResult.OK) Upload(dlg.FileNames);
         };
@@ -82,8 +82,13 @@ internal sealed class FileTransferForm : PrForm
             if (_list.SelectedItems.Count == 1 && _list.SelectedItems[0].Tag is RemoteEntry { IsDirectory: true } d)
                 List(Path.Combine(_path, d.Name));
         };
-        DragEnter += (_, e) => e.Effect = e.Data?.GetDataPresent(DataFormats.FileDrop) == true ? DragDropEffects.Copy : DragDropEffects.None;
-        DragDrop += (_, e) => { if (e.Data?.GetData(DataFormats.FileDrop) is string[] paths) Upload(paths); };
+        // Liste pencerenin çoğunu kaplar; bırakma hem listede hem pencerede çalışsın
+        foreach (Control c in new Control[] { this, _list })
+        {
+            c.AllowDrop = true;
+            c.DragEnter += (_, e) => e.Effect = e.Data?.GetDataPresent(DataFormats.FileDrop) == true ? DragDropEffects.Copy : DragDropEffects.None;
+            c.DragDrop += (_, e) => { if (e.Data?.GetData(DataFormats.FileDrop) is string[] paths && CanUpload()) Upload(paths); };
+        }
         _timer.Tick += (_, _) => ShowStatus();
 
         _session.DirectoryListed += OnListed;
@@ -145,6 +150,8 @@ internal sealed class FileTransferForm : PrForm
         if (items.Count == 0) { _status.Text = "İndirmek için dosya veya klasör seçin."; return; }
         using var dlg = new FolderBrowserDialog { Description = "İndirilecek yerel klasörü seçin" };
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        // Mono'nun "Desktop" düğümü boş yol döndürür; göreli yola (çalışma klasörüne) inmesin
+        if (!Directory.Exists(dlg.SelectedPath)) { _status.Text = "Geçerli bir yerel klasör seçin."; return; }
         foreach (var e in items)
         {
             string remote = Path.Combine(_path, e.Name);
@@ -153,10 +160,16 @@ internal sealed class FileTransferForm : PrForm
         }
     }
 
+    /// <summary>Sürücü listesine yüklenemez; önce bir klasör açılmalı.</summary>
+    private bool CanUpload()
+    {
+        if (_path.Length == 0) _status.Text = "Yüklemek için önce bir uzak klasör açın.";
+        return _path.Length > 0;
+    }
+
     private async void Upload(string[] paths)
     {
         string dir = _path;
-        if (dir.Length == 0) { _status.Text = "Yüklemek için önce bir uzak klasör açın."; return; }
         await _session.UploadPathsAsync(paths, dir);
         // Yükleme bittiğinde hâlâ aynı klasördeysek listeyi yenile
         if (!IsDisposed && _path == dir) _session.ListDirectory(dir);
@@ -172,7 +185,7 @@ internal sealed class FileTransferForm : PrForm
         AddResult(_status.Text);
     });
 
-    private void OnInfo(string text) => OnUi(() => AddResult("ℹ " + text));
+    private void OnInfo(string text) => OnUi(() => AddResult(_status.Text = "ℹ " + text));
 
     private void AddResult(string line)
     {

@@ -10,7 +10,11 @@ internal sealed class ShellForm : PrForm
         BackColor = Color.FromArgb(12, 12, 12), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.None,
         Font = new Font(FontFamily.GenericMonospace, 10f),
     };
-    private readonly TextBox _input = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, Font = new Font(FontFamily.GenericMonospace, 10f) };
+    private readonly TextBox _input = new()
+    {
+        Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, Font = new Font(FontFamily.GenericMonospace, 10f),
+        BackColor = Color.FromArgb(12, 12, 12), ForeColor = Color.Gainsboro,
+    };
 
     public ShellForm(ViewerSession session)
     {
