@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using SyvaLix.App;
 using Xunit;
 
 namespace SyvaLix.Tests;
@@ -41,5 +42,27 @@ public class InstallTests
             Assert.DoesNotContain("SYVALIX", File.ReadAllText(run));
         }
         finally { Directory.Delete(home, true); }
+    }
+
+    [Fact]
+    public async Task AgentAcceptsViewerWithoutConsentAndStopsOnExit()
+    {
+        var settings = new AppSettings { Password = HostTests.Password, DirectEnabled = true, DirectPort = HostTests.FreePort(), HostId = "123456789" };
+        string target = $"127.0.0.1:{settings.DirectPort}";
+        // Ajanın gizli denetimi kendi iş parçacığında yaşar; testin await'leri WinForms bağlamına düşmez
+        using var ready = new ManualResetEventSlim();
+        using var stop = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            var agent = new AgentContext(settings);
+            ready.Set();
+            stop.Wait();
+            agent.ExitThread();
+        });
+        thread.Start();
+        Assert.True(ready.Wait(20_000));
+        try { (await HostTests.ConnectAsync(target)).Dispose(); }
+        finally { stop.Set(); thread.Join(); }
+        await Assert.ThrowsAnyAsync<Exception>(() => HostTests.ConnectAsync(target));
     }
 }

@@ -25,10 +25,11 @@ internal sealed class AgentContext : ApplicationContext
     readonly Dictionary<HostSession, ChatForm> _chats = new();
     readonly Control _ui = new(); // ana iş parçacığına aktarım için gizli denetim
 
-    public AgentContext()
+    public AgentContext() : this(AppSettings.Load()) { }
+
+    internal AgentContext(AppSettings settings)
     {
         _ = _ui.Handle;
-        var settings = AppSettings.Load();
         _host = new HostService(settings);
         _host.SessionsChanged += () => UI(() => _banner.UpdateSessions(_host.Sessions));
         _host.ChatReceived += (s, text) => UI(() => Chat(s).Append(s.RemoteName, text));
