@@ -61,6 +61,32 @@ public class HostTests
     }
 
     [Fact]
+    public async Task ByIdThroughRelayWithP2PSwitchesToDirectLink()
+    {
+        using var relay = new SyvaLix.Relay.RelayServer(IPAddress.Loopback, 0, "anahtar");
+        string address = $"127.0.0.1:{relay.Port}";
+        var settings = new AppSettings { Password = Password, HostId = "555666777", Relay = address, RelayKey = "anahtar" };
+        var registered = new TaskCompletionSource<bool>();
+        var host = new HostService(settings);
+        host.StatusChanged += s => { if (s.Contains("kayıtlı")) registered.TrySetResult(true); };
+        host.Start();
+        try
+        {
+            await registered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var session = await ViewerSession.ConnectAsync("555 666 777", Password, new ConnectOptions(address, "anahtar", true), _ => { }, cts.Token);
+            Assert.True(session.IsDirect);
+            var chat = new TaskCompletionSource<string>();
+            host.ChatReceived += (_, t) => chat.TrySetResult(t);
+            session.Start();
+            session.SendChat("doğrudan");
+            Assert.Equal("doğrudan", await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            session.Dispose();
+        }
+        finally { host.Stop(); }
+    }
+
+    [Fact]
     public async Task RefusedConsentGivesConnectionDenied()
     {
         var (host, target) = StartHost(_ => Task.FromResult(false));
