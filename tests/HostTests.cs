@@ -49,7 +49,14 @@ public class HostTests
             host.ChatReceived += (_, t) => fromViewer.TrySetResult(t);
             session.Start();
             await frame.Task.WaitAsync(TimeSpan.FromSeconds(20));
-            session.WithFrame(bmp => Assert.Equal(session.ScreenWidth, bmp.Width));
+            // Every tile lands where it belongs: the top-left pixel matches the host's screen.
+            using var screen = new Bitmap(1, 1);
+            using (var g = Graphics.FromImage(screen)) g.CopyFromScreen(0, 0, 0, 0, new Size(1, 1));
+            session.WithFrame(bmp =>
+            {
+                Assert.Equal(session.ScreenWidth, bmp.Width);
+                Assert.InRange(bmp.GetPixel(0, 0).R - screen.GetPixel(0, 0).R, -16, 16);
+            });
 
             session.SendChat("merhaba");
             Assert.Equal("merhaba", await fromViewer.Task.WaitAsync(TimeSpan.FromSeconds(10)));

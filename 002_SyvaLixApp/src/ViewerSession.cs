@@ -282,6 +282,9 @@ internal sealed class ViewerSession : IDisposable
                     byte[] png = r.ReadBytes(r.ReadInt32());
                     using var ms = new MemoryStream(png);
                     using var img = Image.FromStream(ms);
+                    // Mono's libgdiplus draws SourceCopy unbounded (it clears the rest of the
+                    // clip), so the clip is narrowed to the tile first.
+                    g.SetClip(rect);
                     g.DrawImage(img, rect);
                 }
             }
