@@ -49,12 +49,45 @@ public class HostTests
             host.ChatReceived += (_, t) => fromViewer.TrySetResult(t);
             session.Start();
             await frame.Task.WaitAsync(TimeSpan.FromSeconds(20));
-            session.WithFrame(bmp => Assert.Equal(session.ScreenWidth, bmp.Width));
+            // Every tile lands where it belongs: the top-left pixel matches the host's screen.
+            using var screen = new Bitmap(1, 1);
+            using (var g = Graphics.FromImage(screen)) g.CopyFromScreen(0, 0, 0, 0, new Size(1, 1));
+            session.WithFrame(bmp =>
+            {
+                Assert.Equal(session.ScreenWidth, bmp.Width);
+                Assert.InRange(bmp.GetPixel(0, 0).R - screen.GetPixel(0, 0).R, -16, 16);
+            });
 
             session.SendChat("merhaba");
             Assert.Equal("merhaba", await fromViewer.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Single(host.Sessions).SendChat("selam");
             Assert.Equal("selam", await fromHost.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            session.Dispose();
+        }
+        finally { host.Stop(); }
+    }
+
+    [Fact]
+    public async Task ByIdThroughRelayWithP2PSwitchesToDirectLink()
+    {
+        using var relay = new SyvaLix.Relay.RelayServer(IPAddress.Loopback, 0, "anahtar");
+        string address = $"127.0.0.1:{relay.Port}";
+        var settings = new AppSettings { Password = Password, HostId = "555666777", Relay = address, RelayKey = "anahtar" };
+        var registered = new TaskCompletionSource<bool>();
+        var host = new HostService(settings);
+        host.StatusChanged += s => { if (s.Contains("kayıtlı")) registered.TrySetResult(true); };
+        host.Start();
+        try
+        {
+            await registered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            var session = await ViewerSession.ConnectAsync("555 666 777", Password, new ConnectOptions(address, "anahtar", true), _ => { }, cts.Token);
+            Assert.True(session.IsDirect);
+            var chat = new TaskCompletionSource<string>();
+            host.ChatReceived += (_, t) => chat.TrySetResult(t);
+            session.Start();
+            session.SendChat("doğrudan");
+            Assert.Equal("doğrudan", await chat.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             session.Dispose();
         }
         finally { host.Stop(); }
