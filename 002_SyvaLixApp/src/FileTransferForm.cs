@@ -7,13 +7,9 @@ namespace SyvaLix.App;
 internal sealed class FileTransferForm : PrForm
 {
     private readonly ViewerSession _session;
-    private readonly TextBox _pathBox = new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None };
-    private readonly ListView _list = new()
-    {
-        Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = true,
-        HideSelection = false, BorderStyle = BorderStyle.None,
-    };
-    private readonly ListBox _results = new() { Dock = DockStyle.Bottom, Height = 96, BorderStyle = BorderStyle.None, IntegralHeight = false };
+    private readonly TextBox _pathBox = new();
+    private readonly ListView _list = new() { View = View.Details, FullRowSelect = true, MultiSelect = true, HideSelection = false, BorderStyle = BorderStyle.None };
+    private readonly ListBox _results = new() { IntegralHeight = false };
     private readonly Label _status = new() { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 300 };
     private string _path = "";
@@ -25,19 +21,10 @@ internal sealed class FileTransferForm : PrForm
         Text = $"Dosya Aktarımı - {session.MachineName}";
         Size = new Size(820, 600);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.Zemin;
-        ForeColor = Theme.Yazi;
-        Font = Theme.Normal;
-        Icon = Theme.AppIcon;
 
         _list.Columns.Add("Ad", 400);
         _list.Columns.Add("Boyut", 110, HorizontalAlignment.Right);
         _list.Columns.Add("Tarih", 160);
-        foreach (Control c in new Control[] { _list, _results, _pathBox })
-        {
-            c.BackColor = Theme.Yuzey;
-            c.ForeColor = Theme.Yazi;
-        }
         _status.ForeColor = Theme.Ikincil;
 
         var up = new PrButton("Yukarı", PrButtonKind.Secondary) { Dock = DockStyle.Left, Width = 90 };
@@ -55,9 +42,9 @@ internal sealed class FileTransferForm : PrForm
         bar.Controls.Add(download);
 
         var body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(8, 0, 8, 0) };
-        body.Controls.Add(_list);
+        body.Controls.Add(new FieldBox(_list) { Dock = DockStyle.Fill });
         body.Controls.Add(_status);
-        body.Controls.Add(_results);
+        body.Controls.Add(new FieldBox(_results) { Dock = DockStyle.Bottom, Height = 100 });
         Controls.Add(body);
         Controls.Add(bar);
         Controls.Add(top);

@@ -10,11 +10,7 @@ internal sealed class ShellForm : PrForm
         BackColor = Color.FromArgb(12, 12, 12), ForeColor = Color.Gainsboro, BorderStyle = BorderStyle.None,
         Font = new Font(FontFamily.GenericMonospace, 10f),
     };
-    private readonly TextBox _input = new()
-    {
-        Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, Font = new Font(FontFamily.GenericMonospace, 10f),
-        BackColor = Color.FromArgb(12, 12, 12), ForeColor = Color.Gainsboro,
-    };
+    private readonly TextBox _input = new() { Font = new Font(FontFamily.GenericMonospace, 10f) };
 
     public ShellForm(ViewerSession session)
     {
@@ -22,10 +18,6 @@ internal sealed class ShellForm : PrForm
         Text = $"Komut Satırı - {session.MachineName}";
         Size = new Size(860, 540);
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Theme.Zemin;
-        ForeColor = Theme.Yazi;
-        Font = Theme.Normal;
-        Icon = Theme.AppIcon;
 
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(8) };
         bottom.Controls.Add(new FieldBox(_input) { Dock = DockStyle.Fill });
