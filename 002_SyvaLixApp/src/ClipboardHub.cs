@@ -33,7 +33,9 @@ internal static class ClipboardHub
     {
         if (text.Length == 0) return;
         _last = text;
-        try { Clipboard.SetText(text); } catch { /* pano meşgul */ }
+        // A plain string object is text on Windows as well; Mono's SetText adds a format after
+        // which reading another program's text fails, so changes would no longer be seen.
+        try { Clipboard.SetDataObject(text); } catch { /* pano meşgul */ }
     }
 
     static string? Read()
