@@ -140,7 +140,7 @@ internal sealed class HostService(AppSettings settings)
         {
             // Closing before the handshake is what the viewer reports as a refusal.
             stream.Dispose();
-            ConnectionLog.Add("Gelen", origin, "", "Reddedildi (çok fazla hatalı deneme)");
+            ConnectionLog.Add("Gelen", "", origin, "Reddedildi (çok fazla hatalı deneme)");
             return;
         }
         SecureChannel ch;
@@ -154,7 +154,7 @@ internal sealed class HostService(AppSettings settings)
         {
             stream.Dispose();
             if (ex is AuthenticationException)
-                ConnectionLog.Add("Gelen", origin, "", "Hatalı şifre");
+                ConnectionLog.Add("Gelen", "", origin, "Hatalı şifre");
             return;
         }
         lock (_lock) _failures.Remove(origin);
