@@ -148,7 +148,7 @@ internal sealed class ViewerSession : IDisposable
                 status?.Invoke("Doğrudan bağlantı deneniyor...");
                 using var puncher = new Puncher(relay.LocalPort, theirCandidates, ct);
                 // After 2.5 s the result may be null. That still has to be reported below, because
-                // the host waits for this DirectCheck.
+                // the host waits for this P2PSwitch.
                 directStream = await puncher.ConnectFirstAsync(TimeSpan.FromMilliseconds(2500));
 
                 // Both sides report their own punching result. The stream is switched only when
@@ -278,7 +278,7 @@ internal sealed class ViewerSession : IDisposable
                 for (int i = 0; i < count; i++)
                 {
                     var rect = new Rectangle(r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
-                    // The length is read first, then that many PNG bytes follow the rectangle.
+                    // The length is read first, then that many image bytes (JPEG tiles) follow the rectangle.
                     byte[] png = r.ReadBytes(r.ReadInt32());
                     using var ms = new MemoryStream(png);
                     using var img = Image.FromStream(ms);
@@ -401,7 +401,7 @@ internal sealed class ViewerSession : IDisposable
             {
                 int id = r.ReadInt32();
                 string msg = r.ReadString();
-                // The host reported this failure itself, so no FileNak is sent back.
+                // The host reported this failure itself, so no FileError is sent back.
                 if (_downloads.ContainsKey(id)) FailDownload(id, msg, notifyHost: false);
                 else if (_uploads.TryGetValue(id, out var u))
                 {
@@ -577,7 +577,7 @@ internal sealed class ViewerSession : IDisposable
                 int read;
                 while ((read = await fs.ReadAsync(buf, _cts.Token).ConfigureAwait(false)) > 0)
                 {
-                    // A FileNak for this ID stops the upload before the next chunk.
+                    // A FileError for this ID stops the upload before the next chunk.
                     if (state.Error is { } err) throw new IOException(err);
                     // The lambda captures a local copy of the count for this iteration.
                     int count = read;
@@ -634,7 +634,7 @@ internal sealed class ViewerSession : IDisposable
         string label = Path.GetFileName(remotePath.TrimEnd('\\', '/'));
         int req = Interlocked.Increment(ref _nextId);
         var tcs = new TaskCompletionSource<TreeResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        // The request is registered before it is sent, so a fast DownTree reply finds its entry.
+        // The request is registered before it is sent, so a fast TreeListing reply finds its entry.
         _trees[req] = tcs;
         Post(Packet.Build(MsgType.ListTree, w => { w.Write(req); w.Write(remotePath); }));
         TreeResult res;
@@ -723,7 +723,7 @@ internal sealed class ViewerSession : IDisposable
 
     private void EndDownload(int id)
     {
-        // The entry is removed first, so FileData that arrives late for this ID is ignored.
+        // The entry is removed first, so FileChunk that arrives late for this ID is ignored.
         if (!_downloads.TryRemove(id, out var d)) return;
         string? error = null;
         try
