@@ -125,9 +125,11 @@ sealed class Recorder : IDisposable
             _fs.Position = 140; _w.Write(_index.Count);
             _fs.Position = _moviStart - 4; _w.Write((int)(idx1 - _moviStart));
         }
-        catch { }
-        _w.Dispose();
-        _fs.Dispose();
-        _canvas.Dispose();
+        finally
+        {
+            // A failed write or flush still reaches the caller, and the file is closed either way.
+            try { _w.Dispose(); }
+            finally { _canvas.Dispose(); _fs.Dispose(); }
+        }
     }
 }

@@ -397,8 +397,8 @@ internal sealed class ViewerForm : PrForm
         // StopRecording may run when nothing is recording, as it does from OnFormClosed; in that
         // case it only resets the button and timer.
         if (rec == null) return;
-        rec.Dispose();
-        _notice = "Kayıt kaydedildi: " + rec.Path;
+        try { rec.Dispose(); _notice = "Kayıt kaydedildi: " + rec.Path; }
+        catch (Exception ex) { _notice = "Kayıt kaydedilemedi: " + ex.Message; }
     }
 
     #endregion
