@@ -176,10 +176,10 @@ internal sealed class MainForm : PrForm
 
         copyId.Click += (_, _) =>
         {
-            // Clipboard access can fail when another process holds the clipboard; the copy is then
-            // skipped.
-            try { Clipboard.SetText(_settings.HostId); } catch { /* clipboard busy */ }
-            copyId.Text = "Kopyalandı";
+            // Clipboard access can fail when another process holds the clipboard; the label then
+            // says that the copy failed.
+            try { Clipboard.SetText(_settings.HostId); copyId.Text = "Kopyalandı"; }
+            catch { copyId.Text = "Kopyalanamadı"; /* clipboard busy */ }
             // This one-shot timer puts the button label back after 1.5 s and disposes itself on
             // its first tick.
             var t = new System.Windows.Forms.Timer { Interval = 1500 };
