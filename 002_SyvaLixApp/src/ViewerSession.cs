@@ -481,7 +481,9 @@ internal sealed class ViewerSession : IDisposable
     {
         try
         {
-            await foreach (var job in _jobs.Reader.ReadAllAsync(_cts.Token))
+            // No token here: the loop ends when Close completes the channel, so jobs queued before
+            // that still run, and their tasks finish.
+            await foreach (var job in _jobs.Reader.ReadAllAsync())
                 await job().ConfigureAwait(false);
         }
         catch { }
