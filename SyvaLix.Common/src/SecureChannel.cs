@@ -147,12 +147,12 @@ public sealed class SecureChannel : IDisposable
         byte[] salt = RandomNumberGenerator.GetBytes(16);
         var (b, bPub, v) = await Task.Run(() =>
         {
-            BigInteger s = BigInteger.ModPow(G, DeriveX(password, salt), N);
-            BigInteger by = RandomExponent();
+            BigInteger v = BigInteger.ModPow(G, DeriveX(password, salt), N);
+            BigInteger b = RandomExponent();
             // B = k·v + g^b mod N. Mixing in v ties B to the password, so the viewer cannot finish
             // the exchange without knowing it.
-            BigInteger ep = (Kmul * s + BigInteger.ModPow(G, by, N)) % N;
-            return (by, ep, s);
+            BigInteger bPub = (Kmul * v + BigInteger.ModPow(G, b, N)) % N;
+            return (b, bPub, v);
         }, ct).ConfigureAwait(false);
 
         byte[] bBytes = Pad(bPub);
@@ -226,8 +226,8 @@ public sealed class SecureChannel : IDisposable
         var (aBytes, key) = await Task.Run(() =>
         {
             BigInteger a = RandomExponent();
-            byte[] ap = Pad(BigInteger.ModPow(G, a, N));
-            BigInteger u = ToInt(SHA256.HashData(Concat(ap, bBytes)));
+            byte[] aBytes = Pad(BigInteger.ModPow(G, a, N));
+            BigInteger u = ToInt(SHA256.HashData(Concat(aBytes, bBytes)));
             // If u were zero, S would no longer depend on the password, so the handshake is
             // aborted.
             if (u.IsZero) throw new AuthenticationException("Geçersiz el sıkışma.");
@@ -238,7 +238,7 @@ public sealed class SecureChannel : IDisposable
             // The exponent is a + u·x. With the right password this gives the same S as the host's
             // (A·v^u)^b.
             BigInteger s = BigInteger.ModPow(@base, a + u * x, N);
-            return (ap, SHA256.HashData(Pad(s)));
+            return (aBytes, SHA256.HashData(Pad(s)));
         }, ct).ConfigureAwait(false);
         try
         {
