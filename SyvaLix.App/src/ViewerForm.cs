@@ -205,20 +205,20 @@ internal sealed class ViewerForm : PrForm
         };
         _screen.KeyDown += (_, e) =>
         {
-            // The Keys value is sent as-is under the name scancode; no translation is done here.
-            ushort scancode = (ushort)e.KeyCode;
+            // The Keys value (the virtual-key code) is sent as-is; no translation is done here.
+            ushort keyCode = (ushort)e.KeyCode;
             // Pressed keys are tracked so that LostFocus can send matching releases. Without this,
             // keys held while focus leaves would stay down on the remote side.
-            _pressedKeys.Add(scancode);
-            _session.SendKey(scancode, true);
+            _pressedKeys.Add(keyCode);
+            _session.SendKey(keyCode, true);
             e.Handled = true;
             e.SuppressKeyPress = true;
         };
         _screen.KeyUp += (_, e) =>
         {
-            ushort scancode = (ushort)e.KeyCode;
-            _pressedKeys.Remove(scancode);
-            _session.SendKey(scancode, false);
+            ushort keyCode = (ushort)e.KeyCode;
+            _pressedKeys.Remove(keyCode);
+            _session.SendKey(keyCode, false);
             e.Handled = true;
         };
         _screen.LostFocus += (_, _) =>

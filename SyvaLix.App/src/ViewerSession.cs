@@ -279,8 +279,8 @@ internal sealed class ViewerSession : IDisposable
                 {
                     var rect = new Rectangle(r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
                     // The length is read first, then that many image bytes (JPEG tiles) follow the rectangle.
-                    byte[] png = r.ReadBytes(r.ReadInt32());
-                    using var ms = new MemoryStream(png);
+                    byte[] jpeg = r.ReadBytes(r.ReadInt32());
+                    using var ms = new MemoryStream(jpeg);
                     using var img = Image.FromStream(ms);
                     // Mono's libgdiplus draws SourceCopy unbounded (it clears the rest of the
                     // clip), so the clip is narrowed to the tile first.
@@ -513,7 +513,7 @@ internal sealed class ViewerSession : IDisposable
 
             var root = new DirectoryInfo(path);
             string remoteRoot = Path.Combine(remoteDir, root.Name);
-            // Folders are created with separate MkDir packets because an empty folder produces no
+            // Folders are created with separate MakeDir packets because an empty folder produces no
             // upload.
             Post(Packet.Build(MsgType.MakeDir, w => w.Write(remoteRoot)));   // boş klasörler de gitsin
             try
