@@ -158,8 +158,7 @@ internal sealed partial class HostSession
             {
                 // İzleyici FileError gönderdiyse kayıt silinmiştir
                 if (!_sends.ContainsKey(id)) return;
-                int count = n;
-                await SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, count); })).WaitAsync(Token).ConfigureAwait(false);
+                await SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, n); })).WaitAsync(Token).ConfigureAwait(false);
             }
             if (_sends.TryRemove(id, out _))
                 Post(Packet.Build(MsgType.FileEnd, w => w.Write(id)));

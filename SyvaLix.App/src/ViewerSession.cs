@@ -581,9 +581,7 @@ internal sealed class ViewerSession : IDisposable
                 {
                     // A FileError for this ID stops the upload before the next chunk.
                     if (state.Error is { } err) throw new IOException(err);
-                    // The lambda captures a local copy of the count for this iteration.
-                    int count = read;
-                    await _ch.SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, count); }), _cts.Token).ConfigureAwait(false);
+                    await _ch.SendAsync(Packet.Build(MsgType.FileChunk, w => { w.Write(id); w.Write(buf, 0, read); }), _cts.Token).ConfigureAwait(false);
                     done += read;
                     TransferProgress?.Invoke(name, done, total);
                 }
