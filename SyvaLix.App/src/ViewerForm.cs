@@ -169,7 +169,7 @@ internal sealed class ViewerForm : PrForm
         string text = $"● Bağlı   ·   {mode}   ·   {fps} kare/sn   ·   {(bytes - _lastBytes) * 8 / 1000} kbit/sn   ·   " +
                       $"Uzak ekran {_session.ScreenWidth}×{_session.ScreenHeight}   ·   Uçtan uca şifreli";
         if (_recorder != null)
-            text += $"   ·   ● Kaydediliyor ({_recorder.Frames / 4} sn)";
+            text += $"   ·   ● Kaydediliyor ({_recorder.Frames / Recorder.Fps} sn)";
         else if (_notice != null)
             text += $"   ·   {_notice}";
         _stats.Text = text;
