@@ -178,7 +178,7 @@ internal sealed class MainForm : PrForm
         {
             // Clipboard access can fail when another process holds the clipboard; the label then
             // says that the copy failed.
-            try { Clipboard.SetText(_settings.HostId); copyId.Text = "Kopyalandı"; }
+            try { Clipboard.SetDataObject(_settings.HostId, true); copyId.Text = "Kopyalandı"; }
             catch { copyId.Text = "Kopyalanamadı"; /* clipboard busy */ }
             // This one-shot timer puts the button label back after 1.5 s and disposes itself on
             // its first tick.
